@@ -1,0 +1,7 @@
+namespace ValneRix.Agent
+{
+    /// <summary>
+    /// Connection states the agent can be in.
+    /// </summary>
+    public enum AgentState { Connecting, Connected, TechConnected, Error }
+}
