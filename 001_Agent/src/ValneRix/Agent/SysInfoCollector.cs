@@ -493,6 +493,9 @@ internal static class SysInfoCollector
                 try
                 {
                     if (!drive.IsReady) continue;
+                    // MeshCentral takes only alphanumeric keys: a mount point with no drive
+                    // letter ("/" off Windows) would make the server drop the whole sysinfo.
+                    if (!char.IsLetterOrDigit(drive.Name[0])) continue;
                     // Volumes are keyed by drive letter; a drive not ready, or one that throws
                     // while reading size or label, is skipped.
                     volumes[drive.Name[0].ToString()] = new JsonObject
