@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Installs what the build and the run need (Debian packages, MeshCentral from npm), builds the
+# stand-ins of stubs/ and starts the local MeshCentral. Sourced by test.sh and start.sh.
+set -euo pipefail
+top=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
+need=()
+for p in mono-devel mono-complete xvfb trayer libgdiplus gcc; do
+  dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
+fi
+bash "$top/scripts/meshcentral.sh"

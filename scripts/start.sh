@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Starts the product here: MeshCentral, Xvfb with trayer, then the agent, which starts the tray.
+# The agent runs in the foreground (Ctrl+C stops it); its log: /usr/share/Suport Remot Contoso/agent-worker.log
+set -euo pipefail
+top=$(cd "$(dirname "$0")/.." && pwd)
+bash "$top/scripts/setup.sh"
+cd "$top"
+dotnet build ValneRix.slnx -nologo -v q
+. "$top/scripts/env.sh"
+exec "$top/001_Agent/bin/Debug/net10.0/ValneRix"

@@ -1,0 +1,158 @@
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+using static ValneRix.Agent.Tests.MeshTestServer;
+
+namespace ValneRix.Agent.Tests;
+
+/// <summary>The agent's jobs against the local MeshCentral, through AgentWorker as Program joins it.</summary>
+public class AgentJobTests
+{
+    private static async Task<(AgentWorker worker, CancellationTokenSource stop)> StartWorkerAsync()
+    {
+        NewDevice();
+        var worker = new AgentWorker(NullLogger<AgentWorker>.Instance, new TrayIpcServer());
+        var stop = new CancellationTokenSource();
+        await worker.StartAsync(stop.Token);
+        return (worker, stop);
+    }
+
+    private static async Task StopAsync(AgentWorker worker, CancellationTokenSource stop)
+    {
+        stop.Cancel();
+        await worker.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Worker_shows_the_device_under_its_name_renames_it_and_falls_back_on_a_blank_name()
+    {
+        WriteConfig("{\"NomClient\": \"  Equip   Proves  \", \"TrayPassword\": \"\"}");
+        var (worker, stop) = await StartWorkerAsync();
+        await using var user = await MeshUser.ConnectAsync();
+        try
+        {
+            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Proves") != null));
+            Assert.Contains("Estat MeshAgent: Connected", File.ReadAllText(Path.Combine(DataDir, "agent-worker.log")));
+
+            WriteConfig("{\"NomClient\": \"Equip Renomenat\", \"TrayPassword\": \"\"}");
+            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Renomenat") != null));
+
+            WriteConfig("{\"NomClient\": \"   \"}");
+            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), Environment.MachineName) != null));
+        }
+        finally { await StopAsync(worker, stop); }
+    }
+
+    [Fact]
+    public async Task Worker_moves_the_device_to_the_group_of_config_MeshID()
+    {
+        WriteConfig("{\"NomClient\": \"Equip Mogut\"}");
+        var (worker, stop) = await StartWorkerAsync();
+        await using var user = await MeshUser.ConnectAsync();
+        try
+        {
+            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Mogut") != null));
+            WriteConfig($"{{\"NomClient\": \"Equip Mogut\", \"MeshID\": \"{Get("MESH_ID2")}\"}}");
+            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP2"), "Equip Mogut") != null));
+        }
+        finally
+        {
+            await StopAsync(worker, stop);
+            WriteConfig("{}");
+        }
+    }
+
+    [Fact]
+    public async Task Device_reports_os_boot_time_and_sysinfo_hardware()
+    {
+        WriteConfig("{\"NomClient\": \"Equip Informe\"}");
+        var (worker, stop) = await StartWorkerAsync();
+        await using var user = await MeshUser.ConnectAsync();
+        try
+        {
+            JsonObject? node = null;
+            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Informe")) != null));
+            JsonObject? sysinfo = null;
+            Assert.True(await Eventually(async () =>
+            {
+                await user.SendAsync(new JsonObject { ["action"] = "getsysinfo", ["nodeid"] = (string?)node!["_id"] });
+                sysinfo = await user.WaitForAsync(m => (string?)m["action"] == "getsysinfo");
+                node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Informe");
+                return sysinfo?["hardware"]?["identifiers"] != null && node?["lastbootuptime"] != null;
+            }));
+            Assert.Equal(SysInfoCollector.GetOsCaption(), (string?)node!["osdesc"]);
+            Assert.Equal(Environment.ProcessorCount + "-core processor", (string?)sysinfo!["hardware"]!["identifiers"]!["cpu_name"]);
+        }
+        finally { await StopAsync(worker, stop); }
+    }
+
+    [Fact]
+    public async Task Agent_reconnects_after_a_drop_and_keeps_its_node_on_a_second_start()
+    {
+        NewDevice();
+        using var relay = new DroppableRelay();
+        var states = new List<AgentState>();
+        var cfg = Config(server: $"wss://localhost:{relay.Port}/agent.ashx");
+        string? firstId;
+        await using var user = await MeshUser.ConnectAsync();
+        using (var agent = new MeshAgent(cfg) { HostLabel = "Equip Caigut" })
+        {
+            agent.StateChanged += s => { lock (states) states.Add(s); };
+            await agent.ConnectAsync();
+            JsonObject? node = null;
+            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Caigut")) != null));
+            firstId = (string?)node!["_id"];
+
+            relay.Drop();
+            Assert.True(await Eventually(() => Task.FromResult(states.Count(s => s == AgentState.Connected) == 2)));
+            agent.Disconnect();
+        }
+        using (var again = new MeshAgent(cfg) { HostLabel = "Equip Caigut" })
+        {
+            await again.ConnectAsync();
+            JsonObject? node = null;
+            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Caigut")) != null));
+            Assert.Equal(firstId, (string?)node!["_id"]);
+        }
+    }
+
+    [Fact]
+    public async Task Tunnel_message_raises_TunnelOpened_with_the_servers_wss_address()
+    {
+        NewDevice();
+        using var agent = new MeshAgent(Config()) { HostLabel = "Equip Tunel" };
+        var opened = new TaskCompletionSource<string>();
+        var states = new List<AgentState>();
+        agent.StateChanged += s => { lock (states) states.Add(s); };
+        agent.TunnelOpened += url => opened.TrySetResult(url);
+        await agent.ConnectAsync();
+        await using var user = await MeshUser.ConnectAsync();
+        JsonObject? node = null;
+        Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Tunel")) != null));
+
+        var nodeId = (string)node!["_id"]!;
+        await user.SendAsync(new JsonObject
+        {
+            ["action"] = "msg", ["type"] = "tunnel", ["nodeid"] = nodeId,
+            ["value"] = "*/meshrelay.ashx?id=proves123&p=5&nodeid=" + Uri.EscapeDataString(nodeId),
+        });
+        var url = await opened.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.StartsWith("wss://localhost:4430/meshrelay.ashx?id=proves123&p=5", url);
+        Assert.Contains(AgentState.TechConnected, states);
+    }
+
+    [Fact]
+    public async Task Server_whose_agent_certificate_does_not_match_ServerID_is_refused()
+    {
+        var logs = new List<string>();
+        var states = new List<AgentState>();
+        using var agent = new MeshAgent(Config(serverId: new string('A', 96))) { HostLabel = "Equip Refusat" };
+        agent.LogMessage += m => { lock (logs) logs.Add(m); };
+        agent.StateChanged += s => { lock (states) states.Add(s); };
+        await agent.ConnectAsync();
+        agent.Disconnect();
+        Assert.Contains(logs, l => l.Contains("no coincideix amb ServerID"));
+        Assert.DoesNotContain(AgentState.Connected, states);
+        Assert.Contains(AgentState.Error, states);
+    }
+}
