@@ -11,4 +11,5 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq >/dev/null
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
 fi
+bash "$top/stubs/win32/build.sh"
 bash "$top/scripts/meshcentral.sh"
