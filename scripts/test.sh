@@ -7,3 +7,4 @@ cd "$top"
 dotnet build ValneRix.slnx -nologo -v q
 . "$top/scripts/env.sh"
 dotnet test tests/ValneRix.Agent.Tests --no-build -nologo
+dotnet test tests/ValneRixTray.Tests --no-build -nologo

@@ -156,3 +156,32 @@ public class AgentJobTests
         Assert.Contains(AgentState.Error, states);
     }
 }
+
+public class IncidentJobTests
+{
+    [Fact]
+    public async Task Incident_left_by_the_tray_reaches_the_technicians_as_a_help_request()
+    {
+        MeshTestServer.NewDevice();
+        using var agent = new MeshAgent(MeshTestServer.Config()) { HostLabel = "Equip Incidencia" };
+        await agent.ConnectAsync();
+        await using var user = await MeshUser.ConnectAsync();
+        System.Text.Json.Nodes.JsonObject? node = null;
+        Assert.True(await MeshTestServer.Eventually(async () =>
+            (node = await user.OnlineNodeAsync(MeshTestServer.Get("MESH_GROUP"), "Equip Incidencia")) != null));
+
+        var path = Path.Combine(MeshTestServer.DataDir, "incident.json");
+        File.WriteAllText(path, "{\"client\":\"Recepció\",\"text\":\"No arrenca l'ERP\",\"time\":\"2026-12-14T10:00:00Z\"}");
+        System.Text.Json.Nodes.JsonNode? help = null;
+        Assert.True(await MeshTestServer.Eventually(async () =>
+        {
+            await user.SendAsync(new System.Text.Json.Nodes.JsonObject { ["action"] = "events", ["nodeid"] = (string?)node!["_id"] });
+            var events = await user.WaitForAsync(m => (string?)m["action"] == "events");
+            help = events?["events"]?.AsArray().FirstOrDefault(e => (int?)e?["msgid"] == 98);
+            return help != null;
+        }));
+        Assert.Equal("Recepció", (string?)help!["msgArgs"]![0]);
+        Assert.Equal("No arrenca l'ERP", (string?)help["msgArgs"]![1]);
+        Assert.False(File.Exists(path));
+    }
+}

@@ -24,6 +24,8 @@ public class IncidentForm : Form
         MaximizeBox = MinimizeBox = false;
         ClientSize = new Size(380, 210);
         var cancellar = new Button { Text = "Cancel·lar", Location = new Point(110, 170), DialogResult = DialogResult.Cancel };
+        Enviar.Enabled = false;
+        Descripcio.TextChanged += (_, _) => Enviar.Enabled = Descripcio.Text.Trim().Length > 0;
         Enviar.Click += (_, _) => EnviarIncidencia();
         CancelButton = cancellar;
         Controls.AddRange(new Control[]
@@ -36,11 +38,7 @@ public class IncidentForm : Form
     private void EnviarIncidencia()
     {
         var text = Descripcio.Text.Trim();
-        if (text.Length == 0)
-        {
-            MessageBox.Show(this, "Escriu una descripció de la incidència.", Text);
-            return;
-        }
+        if (text.Length == 0) return;
         var incidencia = new JsonObject
         {
             ["client"] = string.IsNullOrWhiteSpace(_config.NomClient) ? Environment.MachineName : _config.NomClient,

@@ -163,6 +163,7 @@ public sealed class MeshAgent : IDisposable
                 StateChanged?.Invoke(AgentState.Connected);
                 first.TrySetResult();
                 await SendCoreInfoAsync();
+                _ = Task.Run(() => IncidentWatchAsync(ws));
             }
         }
     }
@@ -225,6 +226,38 @@ public sealed class MeshAgent : IDisposable
         await SendJsonAsync(coreInfo.ToJsonString());
         await SendJsonAsync(SysInfoCollector.BuildNetInfoPayload());
         await SendJsonAsync("{\"action\":\"sysinfocheck\"}");
+    }
+
+    /// <summary>
+    /// Mentre la connexió és oberta, envia cada incidència que la tray deixa a incident.json com
+    /// a petició d'ajuda de MeshCentral (msgid 98) i n'esborra el fitxer.
+    /// </summary>
+    private async Task IncidentWatchAsync(ClientWebSocket ws)
+    {
+        var path = Path.Combine(DataDir, "incident.json");
+        while (ws.State == WebSocketState.Open && !_stop.IsCancellationRequested)
+        {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    var incidencia = JsonNode.Parse(File.ReadAllText(path))!;
+                    var client = incidencia["client"]?.GetValue<string>() ?? HostLabel;
+                    var text = incidencia["text"]?.GetValue<string>() ?? "";
+                    await SendJsonAsync(new JsonObject
+                    {
+                        ["action"] = "log",
+                        ["msgid"] = 98,
+                        ["msgArgs"] = new JsonArray(client, text),
+                        ["msg"] = $"Help Requested, user: {client}, details: {text}",
+                    }.ToJsonString());
+                    File.Delete(path);
+                    Log("Incidència enviada: " + text);
+                }
+            }
+            catch (Exception ex) { Log("Error enviant la incidència: " + ex.Message); }
+            await Task.Delay(1000);
+        }
     }
 
     /// <summary>Cada minut: actualitza HardwareMonitor i, si està connectat, torna a informar.</summary>
