@@ -4,6 +4,7 @@ top=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 export LD_LIBRARY_PATH="$top/stubs/win32/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$top/stubs/winget:$PATH"
 export PUBLIC="$top/.run/public"
+export WINGET_STUB_DATA="$top/.run/winget-packages.tsv"
 export MONO_IOMAP=all
 export DISPLAY="${VALNERIX_DISPLAY:-:42}"
 mkdir -p "$PUBLIC"

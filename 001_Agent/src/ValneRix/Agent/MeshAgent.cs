@@ -207,8 +207,71 @@ public sealed class MeshAgent : IDisposable
                 StateChanged?.Invoke(AgentState.TechConnected);
                 TunnelOpened?.Invoke(url);
                 break;
+            case "hwinfo":
+                return SendJsonAsync(new JsonObject
+                {
+                    ["action"] = "msg", ["type"] = "hwinfo",
+                    ["value"] = HardwareMonitor.GetSnapshot(),
+                    ["sessionid"] = command["sessionid"]?.DeepClone(),
+                }.ToJsonString());
+            case "winget":
+                // winget pot trigar minuts: no bloqueja el bucle de recepció.
+                _ = Task.Run(() => HandleWingetAsync(command));
+                break;
         }
         return Task.CompletedTask;
+    }
+
+    private async Task HandleWingetAsync(JsonObject command)
+    {
+        var cmd = command["cmd"]?.GetValue<string>() ?? "";
+        var id = command["id"]?.GetValue<string>() ?? "";
+        JsonObject Answer() => new()
+        {
+            ["action"] = "msg", ["type"] = "winget", ["cmd"] = cmd,
+            ["sessionid"] = command["sessionid"]?.DeepClone(),
+        };
+        // Els esdeveniments s'envien un rere l'altre, en l'ordre en què winget els dona.
+        void Send(JsonObject answer)
+        {
+            try { SendJsonAsync(answer.ToJsonString()).GetAwaiter().GetResult(); }
+            catch (Exception ex) { Log("Error enviant la resposta de winget: " + ex.Message); }
+        }
+        void OnEvent(WingetEvent e)
+        {
+            var answer = Answer();
+            switch (e)
+            {
+                case WingetProgress p:
+                    answer["event"] = "progress"; answer["line"] = p.Line; answer["pct"] = p.Pct;
+                    break;
+                case WingetDone d:
+                    answer["event"] = "done"; answer["success"] = d.Success; answer["error"] = d.Error;
+                    break;
+            }
+            Send(answer);
+        }
+        try
+        {
+            switch (cmd)
+            {
+                case "list":
+                    var (items, error) = await WingetRunner.ListAsync(_stop.Token);
+                    var answer = Answer();
+                    answer["items"] = new JsonArray(items.Select(i => (JsonNode)new JsonObject
+                    {
+                        ["id"] = i.Id, ["name"] = i.Name, ["installed"] = i.Installed,
+                        ["available"] = i.Available, ["source"] = i.Source,
+                    }).ToArray());
+                    answer["error"] = error;
+                    Send(answer);
+                    break;
+                case "upgrade": await WingetRunner.UpgradeAsync(id, OnEvent, _stop.Token); break;
+                case "upgradeall": await WingetRunner.UpgradeAllAsync(OnEvent, _stop.Token); break;
+                case "install": await WingetRunner.InstallAsync(id, OnEvent, _stop.Token); break;
+            }
+        }
+        catch (Exception ex) { Log("Error de winget: " + ex.Message); }
     }
 
     private async Task SendCoreInfoAsync()
