@@ -29,6 +29,14 @@ if ! up; then
   for _ in $(seq 1 120); do up && break; sleep 1; done
   up || { echo "MeshCentral did not start"; tail -20 "$run/meshcentral.log"; exit 1; }
 fi
+# The server's own root certificate is trusted on this machine (and by Mono, through cert-sync),
+# so the tray's stream reaches the relay over a verified TLS connection.
+root_crt="$mc/meshcentral-data/root-cert-public.crt"
+if ! cmp -s "$root_crt" /usr/local/share/ca-certificates/valnerix-meshcentral.crt; then
+  cp "$root_crt" /usr/local/share/ca-certificates/valnerix-meshcentral.crt
+  update-ca-certificates >/dev/null 2>&1
+  if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true; fi
+fi
 # Two device groups (features 2: the server keeps the device name in step with the agent's).
 for g in ValneRix ValneRix-2; do
   ctl listdevicegroups --json | grep -q "\"name\": *\"$g\"" || ctl adddevicegroup --name "$g" --features 2 >/dev/null

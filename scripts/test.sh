@@ -6,5 +6,8 @@ bash "$top/scripts/setup.sh"
 cd "$top"
 dotnet build ValneRix.slnx -nologo -v q
 . "$top/scripts/env.sh"
+pkill -f ValneRixTray.exe || true
 dotnet test tests/ValneRix.Agent.Tests --no-build -nologo
+# trays that an agent under test started are not the tray tests' own
+pkill -f ValneRixTray.exe || true
 dotnet test tests/ValneRixTray.Tests --no-build -nologo
