@@ -52,7 +52,7 @@ const g1 = groups.find(g => g.name === 'ValneRix'), g2 = groups.find(g => g.name
 console.log(`MESH_SERVER=wss://localhost:4430/agent.ashx\nMESH_ID=0x${hex(g1._id)}\nMESH_ID2=0x${hex(g2._id)}\nSERVER_ID=${serverId}`);
 console.log(`MESH_GROUP=${g1._id}\nMESH_GROUP2=${g2._id}\nMC_USER=${'admin'}\nMC_PASS=Valnerix-Test-1\nMC_DIR=${process.argv[2].replace(/\/meshcentral-data\/.*/, '')}`);
 JS
-. "$run/mesh.env"
+val() { grep "^$1=" "$run/mesh.env" | cut -d= -f2-; }   # group ids hold '$': not sourced
 printf 'MeshName=ValneRix\r\nMeshType=2\r\nMeshID=%s\r\nServerID=%s\r\nMeshServer=%s\r\n' \
-  "$MESH_ID" "$SERVER_ID" "$MESH_SERVER" > "$top/001_Agent/meshagent.msh"
+  "$(val MESH_ID)" "$(val SERVER_ID)" "$(val MESH_SERVER)" > "$top/001_Agent/meshagent.msh"
 echo "MeshCentral running on https://localhost:4430 (settings in .run/mesh.env)"

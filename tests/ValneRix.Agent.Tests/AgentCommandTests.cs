@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static ValneRix.Agent.Tests.MeshTestServer;
 
@@ -15,8 +14,7 @@ public class AgentCommandTests
         var agent = new MeshAgent(Config()) { HostLabel = label };
         await agent.ConnectAsync();
         var user = await MeshUser.ConnectAsync();
-        JsonObject? node = null;
-        Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), label)) != null));
+        var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), label);
         return (agent, user, (string)node!["_id"]!);
     }
 
@@ -97,22 +95,11 @@ public class AgentCommandTests
         Directory.CreateDirectory(DataDir);
         var flag = Path.Combine(DataDir, "send-sas.flag");
         var log = Path.Combine(DataDir, "agent-worker.log");
-        NewDevice();
-        var worker = new AgentWorker(NullLogger<AgentWorker>.Instance, new TrayIpcServer());
-        using var stop = new CancellationTokenSource();
-        await worker.StartAsync(stop.Token);
-        try
-        {
-            var before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
-            File.WriteAllText(flag, "");
-            Assert.True(await Eventually(() => Task.FromResult(!File.Exists(flag)), 2));
-            Assert.True(await Eventually(() => Task.FromResult(File.ReadAllText(log)[before..].Contains("SendSAS OK")), 2));
-        }
-        finally
-        {
-            stop.Cancel();
-            await worker.StopAsync(CancellationToken.None);
-        }
+        await using var worker = await RunningWorker.StartAsync();
+        var before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+        File.WriteAllText(flag, "");
+        Assert.True(await Eventually(() => Task.FromResult(!File.Exists(flag)), 2));
+        Assert.True(await Eventually(() => Task.FromResult(File.ReadAllText(log)[before..].Contains("SendSAS OK")), 2));
     }
 }
 

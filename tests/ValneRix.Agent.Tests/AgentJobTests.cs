@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static ValneRix.Agent.Tests.MeshTestServer;
 
@@ -8,82 +7,50 @@ namespace ValneRix.Agent.Tests;
 /// <summary>The agent's jobs against the local MeshCentral, through AgentWorker as Program joins it.</summary>
 public class AgentJobTests
 {
-    private static async Task<(AgentWorker worker, CancellationTokenSource stop)> StartWorkerAsync()
-    {
-        NewDevice();
-        var worker = new AgentWorker(NullLogger<AgentWorker>.Instance, new TrayIpcServer());
-        var stop = new CancellationTokenSource();
-        await worker.StartAsync(stop.Token);
-        return (worker, stop);
-    }
-
-    private static async Task StopAsync(AgentWorker worker, CancellationTokenSource stop)
-    {
-        stop.Cancel();
-        await worker.StopAsync(CancellationToken.None);
-    }
-
     [Fact]
     public async Task Worker_shows_the_device_under_its_name_renames_it_and_falls_back_on_a_blank_name()
     {
         WriteConfig("{\"NomClient\": \"  Equip   Proves  \", \"TrayPassword\": \"\"}");
-        var (worker, stop) = await StartWorkerAsync();
+        await using var worker = await RunningWorker.StartAsync();
         await using var user = await MeshUser.ConnectAsync();
-        try
-        {
-            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Proves") != null));
-            Assert.Contains("Estat MeshAgent: Connected", File.ReadAllText(Path.Combine(DataDir, "agent-worker.log")));
+        await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Proves");
+        Assert.Contains("Estat MeshAgent: Connected", File.ReadAllText(Path.Combine(DataDir, "agent-worker.log")));
 
-            WriteConfig("{\"NomClient\": \"Equip Renomenat\", \"TrayPassword\": \"\"}");
-            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Renomenat") != null));
+        WriteConfig("{\"NomClient\": \"Equip Renomenat\", \"TrayPassword\": \"\"}");
+        await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Renomenat");
 
-            WriteConfig("{\"NomClient\": \"   \"}");
-            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), Environment.MachineName) != null));
-        }
-        finally { await StopAsync(worker, stop); }
+        WriteConfig("{\"NomClient\": \"   \"}");
+        await user.WaitOnlineAsync(Get("MESH_GROUP"), Environment.MachineName);
     }
 
     [Fact]
     public async Task Worker_moves_the_device_to_the_group_of_config_MeshID()
     {
         WriteConfig("{\"NomClient\": \"Equip Mogut\"}");
-        var (worker, stop) = await StartWorkerAsync();
+        await using var worker = await RunningWorker.StartAsync();
         await using var user = await MeshUser.ConnectAsync();
-        try
-        {
-            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Mogut") != null));
-            WriteConfig($"{{\"NomClient\": \"Equip Mogut\", \"MeshID\": \"{Get("MESH_ID2")}\"}}");
-            Assert.True(await Eventually(async () => await user.OnlineNodeAsync(Get("MESH_GROUP2"), "Equip Mogut") != null));
-        }
-        finally
-        {
-            await StopAsync(worker, stop);
-            WriteConfig("{}");
-        }
+        await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Mogut");
+        WriteConfig($"{{\"NomClient\": \"Equip Mogut\", \"MeshID\": \"{Get("MESH_ID2")}\"}}");
+        await user.WaitOnlineAsync(Get("MESH_GROUP2"), "Equip Mogut");
     }
 
     [Fact]
     public async Task Device_reports_os_boot_time_and_sysinfo_hardware()
     {
         WriteConfig("{\"NomClient\": \"Equip Informe\"}");
-        var (worker, stop) = await StartWorkerAsync();
+        await using var worker = await RunningWorker.StartAsync();
         await using var user = await MeshUser.ConnectAsync();
-        try
+        JsonObject? node = await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Informe");
+        JsonObject? sysinfo = null;
+        Assert.True(await Eventually(async () =>
         {
-            JsonObject? node = null;
-            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Informe")) != null));
-            JsonObject? sysinfo = null;
-            Assert.True(await Eventually(async () =>
-            {
-                await user.SendAsync(new JsonObject { ["action"] = "getsysinfo", ["nodeid"] = (string?)node!["_id"] });
-                sysinfo = await user.WaitForAsync(m => (string?)m["action"] == "getsysinfo");
-                node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Informe");
-                return sysinfo?["hardware"]?["identifiers"] != null && node?["lastbootuptime"] != null;
-            }));
-            Assert.Equal(SysInfoCollector.GetOsCaption(), (string?)node!["osdesc"]);
-            Assert.Equal(Environment.ProcessorCount + "-core processor", (string?)sysinfo!["hardware"]!["identifiers"]!["cpu_name"]);
-        }
-        finally { await StopAsync(worker, stop); }
+            await user.SendAsync(new JsonObject { ["action"] = "getsysinfo", ["nodeid"] = (string?)node!["_id"] });
+            sysinfo = await user.WaitForAsync(m => (string?)m["action"] == "getsysinfo");
+            node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Informe");
+            return sysinfo?["hardware"]?["identifiers"] != null && node?["lastbootuptime"] != null;
+        }));
+        Assert.Equal(SysInfoCollector.GetOsCaption(), (string?)node!["osdesc"]);
+        Assert.Equal(Environment.ProcessorCount + "-core processor", (string?)sysinfo!["hardware"]!["identifiers"]!["cpu_name"]);
     }
 
     [Fact]
@@ -99,8 +66,7 @@ public class AgentJobTests
         {
             agent.StateChanged += s => { lock (states) states.Add(s); };
             await agent.ConnectAsync();
-            JsonObject? node = null;
-            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Caigut")) != null));
+            var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Caigut");
             firstId = (string?)node!["_id"];
 
             relay.Drop();
@@ -110,8 +76,7 @@ public class AgentJobTests
         using (var again = new MeshAgent(cfg) { HostLabel = "Equip Caigut" })
         {
             await again.ConnectAsync();
-            JsonObject? node = null;
-            Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Caigut")) != null));
+            var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Caigut");
             Assert.Equal(firstId, (string?)node!["_id"]);
         }
     }
@@ -127,8 +92,7 @@ public class AgentJobTests
         agent.TunnelOpened += url => opened.TrySetResult(url);
         await agent.ConnectAsync();
         await using var user = await MeshUser.ConnectAsync();
-        JsonObject? node = null;
-        Assert.True(await Eventually(async () => (node = await user.OnlineNodeAsync(Get("MESH_GROUP"), "Equip Tunel")) != null));
+        var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Tunel");
 
         var nodeId = (string)node!["_id"]!;
         await user.SendAsync(new JsonObject

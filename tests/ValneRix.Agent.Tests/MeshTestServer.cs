@@ -118,6 +118,15 @@ internal sealed class MeshUser : IAsyncDisposable
         return reply?["nodes"]?[meshId]?.AsArray() ?? new JsonArray();
     }
 
+    /// <summary>The device once it is online in the group under that name (fails after 30 s).</summary>
+    public async Task<JsonObject> WaitOnlineAsync(string meshId, string name)
+    {
+        JsonObject? node = null;
+        Xunit.Assert.True(await MeshTestServer.Eventually(async () => (node = await OnlineNodeAsync(meshId, name)) != null),
+            $"{name} not online in {meshId}");
+        return node!;
+    }
+
     public async Task<JsonObject?> OnlineNodeAsync(string meshId, string name) =>
         (await NodesAsync(meshId)).OfType<JsonObject>().FirstOrDefault(n =>
             (string?)n["name"] == name && (((int?)n["conn"] ?? 0) & 1) != 0);
@@ -126,6 +135,28 @@ internal sealed class MeshUser : IAsyncDisposable
     {
         try { await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch { }
         _ws.Dispose();
+    }
+}
+
+/// <summary>AgentWorker started as the host starts it (as a new device), stopped on dispose.</summary>
+internal sealed class RunningWorker : IAsyncDisposable
+{
+    private readonly AgentWorker _worker = new(Microsoft.Extensions.Logging.Abstractions.NullLogger<AgentWorker>.Instance, new TrayIpcServer());
+    private readonly CancellationTokenSource _stop = new();
+
+    public static async Task<RunningWorker> StartAsync()
+    {
+        MeshTestServer.NewDevice();
+        var running = new RunningWorker();
+        await running._worker.StartAsync(running._stop.Token);
+        return running;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _stop.Cancel();
+        await _worker.StopAsync(CancellationToken.None);
+        _stop.Dispose();
     }
 }
 
