@@ -141,8 +141,11 @@ internal sealed class MeshUser : IAsyncDisposable
 /// <summary>AgentWorker started as the host starts it (as a new device), stopped on dispose.</summary>
 internal sealed class RunningWorker : IAsyncDisposable
 {
-    private readonly AgentWorker _worker = new(Microsoft.Extensions.Logging.Abstractions.NullLogger<AgentWorker>.Instance, new TrayIpcServer());
+    private readonly TrayIpcServer _ipc = new();
+    private readonly AgentWorker _worker;
     private readonly CancellationTokenSource _stop = new();
+
+    private RunningWorker() => _worker = new(Microsoft.Extensions.Logging.Abstractions.NullLogger<AgentWorker>.Instance, _ipc);
 
     public static async Task<RunningWorker> StartAsync()
     {
@@ -156,6 +159,7 @@ internal sealed class RunningWorker : IAsyncDisposable
     {
         _stop.Cancel();
         await _worker.StopAsync(CancellationToken.None);
+        _ipc.Dispose();   // as the host disposes its singleton: the pipe is free for the next worker
         _stop.Dispose();
     }
 }

@@ -16,6 +16,7 @@ public sealed class MeshAgent : IDisposable
     private const int AgentId = 12000;      // cap nucli ni binari al servidor per a aquest id
     private const int PlatformDesktop = 1;
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(30);
 
     private static readonly string DataDir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Suport Remot Contoso");
@@ -92,6 +93,10 @@ public sealed class MeshAgent : IDisposable
         };
         _ws = ws;
         await ws.ConnectAsync(new Uri(_cfg.MeshServer), _stop.Token);
+        // Un servidor que reté la connexió sense autenticar-la no la deixa penjada: es talla i es
+        // torna a provar.
+        using var handshake = new CancellationTokenSource(HandshakeTimeout);
+        using var abortHandshake = handshake.Token.Register(() => { if (!_connected) ws.Abort(); });
 
         var meshId = ParseMeshId(MeshIdOverride ?? _cfg.MeshID);
         var agentCert = LoadOrCreateCertificate(meshId);
