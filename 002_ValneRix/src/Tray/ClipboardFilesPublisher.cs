@@ -21,7 +21,7 @@ internal sealed class ClipboardFilesPublisher : IDisposable
         _timer.Start();
     }
 
-    internal void Publicar()
+    private void Publicar()
     {
         try
         {

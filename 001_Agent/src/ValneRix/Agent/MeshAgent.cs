@@ -173,7 +173,7 @@ public sealed class MeshAgent : IDisposable
         }
     }
 
-    internal bool VerifyServer(X509Certificate2 serverCert, byte[] signature, byte[] signedData)
+    private bool VerifyServer(X509Certificate2 serverCert, byte[] signature, byte[] signedData)
     {
         using var rsa = serverCert.GetRSAPublicKey();
         if (rsa == null) return false;
