@@ -99,7 +99,7 @@ public sealed class MeshAgent : IDisposable
         using var abortHandshake = handshake.Token.Register(() => { if (!_connected) ws.Abort(); });
 
         var meshId = ParseMeshId(MeshIdOverride ?? _cfg.MeshID);
-        var agentCert = LoadOrCreateCertificate(meshId);
+        using var agentCert = LoadOrCreateCertificate(meshId);
         var agentNonce = RandomNumberGenerator.GetBytes(48);
         byte[]? serverNonce = null;
         bool serverVerified = false, authenticated = false;
