@@ -12,8 +12,7 @@ internal sealed class ClipboardFilesPublisher : IDisposable
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
     private string? _ultima;
 
-    internal static string ListPath =>
-        Path.Combine(Environment.GetEnvironmentVariable("PUBLIC") ?? @"C:\Users\Public", "SIT_Transfer", "clipboard-files.txt");
+    internal static string ListPath => Path.Combine(FileTransferManager.SafeBaseDir, "clipboard-files.txt");
 
     public ClipboardFilesPublisher()
     {

@@ -32,7 +32,7 @@ namespace ValneRix.Tray
         /// All received files live under %PUBLIC%\SIT_Transfer\&lt;transferId&gt;. A fixed default
         /// is used when the variable is unset.
         /// </summary>
-        private static string SafeBaseDir =>
+        internal static string SafeBaseDir =>
             Path.Combine(Environment.GetEnvironmentVariable("PUBLIC") ?? @"C:\Users\Public", "SIT_Transfer");
 
         private readonly ConcurrentDictionary<uint, IncomingTransfer> _incoming

@@ -16,7 +16,7 @@ public class AgentWorker : BackgroundService
     [DllImport("sas.dll")] private static extern void SendSAS(bool asUser);
 
     // Log en fitxer compartit (no depèn de EventLog de Windows)
-    private static readonly string DataDir =
+    internal static readonly string DataDir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Suport Remot Contoso");
     private static readonly string ConfigPath = Path.Combine(DataDir, "config.json");
     private static readonly string AgentLogPath = Path.Combine(DataDir, "agent-worker.log");

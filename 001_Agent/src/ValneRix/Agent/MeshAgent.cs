@@ -18,9 +18,6 @@ public sealed class MeshAgent : IDisposable
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(30);
 
-    private static readonly string DataDir =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Suport Remot Contoso");
-
     private readonly MeshConfig _cfg;
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly CancellationTokenSource _stop = new();
@@ -302,7 +299,7 @@ public sealed class MeshAgent : IDisposable
     /// </summary>
     private async Task IncidentWatchAsync(ClientWebSocket ws)
     {
-        var path = Path.Combine(DataDir, "incident.json");
+        var path = Path.Combine(AgentWorker.DataDir, "incident.json");
         while (ws.State == WebSocketState.Open && !_stop.IsCancellationRequested)
         {
             try
@@ -395,14 +392,14 @@ public sealed class MeshAgent : IDisposable
     /// </summary>
     private static X509Certificate2 LoadOrCreateCertificate(byte[] meshId)
     {
-        var path = Path.Combine(DataDir, $"agent-{Convert.ToHexString(meshId, 0, 8)}.pfx");
+        var path = Path.Combine(AgentWorker.DataDir, $"agent-{Convert.ToHexString(meshId, 0, 8)}.pfx");
         if (File.Exists(path))
             return X509CertificateLoader.LoadPkcs12FromFile(path, null, X509KeyStorageFlags.Exportable);
         using var rsa = RSA.Create(2048);
         var req = new CertificateRequest("CN=ValneRix", rsa, HashAlgorithmName.SHA384, RSASignaturePadding.Pkcs1);
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(30));
         var pfx = cert.Export(X509ContentType.Pfx);
-        Directory.CreateDirectory(DataDir);
+        Directory.CreateDirectory(AgentWorker.DataDir);
         File.WriteAllBytes(path, pfx);
         return X509CertificateLoader.LoadPkcs12(pfx, null, X509KeyStorageFlags.Exportable);
     }
