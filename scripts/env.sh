@@ -9,8 +9,9 @@ export MONO_IOMAP=all
 export DISPLAY="${VALNERIX_DISPLAY:-:42}"
 mkdir -p "$PUBLIC"
 # Xvfb with a system tray (trayer), for the tray and the forms.
-if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && ! [ -e "/tmp/.X11-unix/X${DISPLAY#:}" ]; then
+# A socket left by a stopped Xvfb is no display: only an answering server counts.
+if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
   (Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &)
-  for _ in $(seq 1 50); do [ -e "/tmp/.X11-unix/X${DISPLAY#:}" ] && break; sleep 0.2; done
+  for _ in $(seq 1 50); do xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && break; sleep 0.2; done
   (trayer --edge bottom --align right --widthtype pixel --width 200 --height 32 >/dev/null 2>&1 &)
 fi

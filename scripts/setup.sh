@@ -4,7 +4,7 @@
 set -euo pipefail
 top=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 need=()
-for p in mono-devel mono-complete ca-certificates-mono xvfb trayer libgdiplus gcc; do
+for p in mono-devel mono-complete ca-certificates-mono xvfb x11-utils trayer libgdiplus gcc; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
