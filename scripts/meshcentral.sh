@@ -19,6 +19,11 @@ node_mc() { (cd "$mc" && node node_modules/meshcentral/meshcentral.js "$@"); }
 ctl() { (cd "$mc" && node node_modules/meshcentral/meshctrl.js --url wss://localhost:4430 \
   --loginuser "$MC_USER" --loginpass "$MC_PASS" "$@"); }
 up() { curl -ks -o /dev/null https://localhost:4430/ ; }
+# A MeshCentral of another checkout on the port is stopped: the settings come from this one's data.
+if up && ! pgrep -f "$mc/node_modules/meshcentral/meshcentral.js" >/dev/null; then
+  pkill -f node_modules/meshcentral/meshcentral.js || true
+  for _ in $(seq 1 30); do up || break; sleep 1; done
+fi
 if ! up; then
   if [ ! -f "$mc/meshcentral-data/meshcentral.db" ] || [ ! -f "$run/account.done" ]; then
     node_mc --createaccount "$MC_USER" --pass "$MC_PASS" --email admin@localhost >/dev/null 2>&1 || true
