@@ -20,7 +20,7 @@ ctl() { (cd "$mc" && node node_modules/meshcentral/meshctrl.js --url wss://local
   --loginuser "$MC_USER" --loginpass "$MC_PASS" "$@"); }
 up() { curl -ks -o /dev/null https://localhost:4430/ ; }
 # A MeshCentral of another checkout on the port is stopped: the settings come from this one's data.
-if up && ! { pgrep -f "$mc/node_modules/meshcentral/meshcentral.js" >/dev/null \
+if up && ! { pgrep -f " $mc/node_modules/meshcentral/meshcentral.js" >/dev/null \
              && [ -f "$mc/meshcentral-data/root-cert-public.crt" ]; }; then
   pkill -f node_modules/meshcentral/meshcentral.js || true
   for _ in $(seq 1 30); do up || break; sleep 1; done
