@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs what the build and the run need (Debian packages, MeshCentral from npm), builds the
-# stand-ins of stubs/ and starts the local MeshCentral. Sourced by test.sh and start.sh.
+# stand-ins of stubs/, starts the local MeshCentral and builds the solution. Run by test.sh and
+# start.sh.
 set -euo pipefail
 top=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 need=()
@@ -13,3 +14,4 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 bash "$top/stubs/win32/build.sh"
 bash "$top/scripts/meshcentral.sh"
+dotnet build "$top/ValneRix.slnx" -nologo -v q

@@ -4,7 +4,5 @@
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 bash "$top/scripts/setup.sh"
-cd "$top"
-dotnet build ValneRix.slnx -nologo -v q
 . "$top/scripts/env.sh"
 exec "$top/001_Agent/bin/Debug/net10.0/ValneRix"

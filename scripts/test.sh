@@ -4,7 +4,6 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 bash "$top/scripts/setup.sh"
 cd "$top"
-dotnet build ValneRix.slnx -nologo -v q
 . "$top/scripts/env.sh"
 pkill -f ValneRixTray.exe || true
 dotnet test tests/ValneRix.Agent.Tests --no-build -nologo
