@@ -8,16 +8,6 @@ namespace ValneRix.Agent.Tests;
 /// <summary>The technician's commands to the device (hwinfo, winget) and the Ctrl+Alt+Del flag.</summary>
 public class AgentCommandTests
 {
-    private static async Task<(MeshAgent agent, MeshUser user, string nodeId)> ConnectAsync(string label)
-    {
-        NewDevice();
-        var agent = new MeshAgent(Config()) { HostLabel = label };
-        await agent.ConnectAsync();
-        var user = await MeshUser.ConnectAsync();
-        var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), label);
-        return (agent, user, (string)node!["_id"]!);
-    }
-
     private static JsonObject Msg(string nodeId, string type, string? cmd = null, string? id = null) => new()
     {
         ["action"] = "msg", ["type"] = type, ["nodeid"] = nodeId, ["cmd"] = cmd, ["id"] = id,
@@ -26,7 +16,7 @@ public class AgentCommandTests
     [Fact]
     public async Task Hwinfo_brings_the_hardware_snapshot()
     {
-        var (agent, user, nodeId) = await ConnectAsync("Equip Maquinari");
+        var (agent, user, nodeId) = await ConnectAgentAsync("Equip Maquinari");
         using var _ = agent;
         await using var __ = user;
         await user.SendAsync(Msg(nodeId, "hwinfo"));
@@ -41,7 +31,7 @@ public class AgentCommandTests
     public async Task Winget_lists_upgrades_installs_and_reports_failures()
     {
         File.Delete(Environment.GetEnvironmentVariable("WINGET_STUB_DATA")!);
-        var (agent, user, nodeId) = await ConnectAsync("Equip Winget");
+        var (agent, user, nodeId) = await ConnectAgentAsync("Equip Winget");
         using var _ = agent;
         await using var __ = user;
 

@@ -84,17 +84,14 @@ public class AgentJobTests
     [Fact]
     public async Task Tunnel_message_raises_TunnelOpened_with_the_servers_wss_address()
     {
-        NewDevice();
-        using var agent = new MeshAgent(Config()) { HostLabel = "Equip Tunel" };
+        var (agent, user, nodeId) = await ConnectAgentAsync("Equip Tunel");
+        using var _ = agent;
+        await using var __ = user;
         var opened = new TaskCompletionSource<string>();
         var states = new List<AgentState>();
         agent.StateChanged += s => { lock (states) states.Add(s); };
         agent.TunnelOpened += url => opened.TrySetResult(url);
-        await agent.ConnectAsync();
-        await using var user = await MeshUser.ConnectAsync();
-        var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Tunel");
 
-        var nodeId = (string)node!["_id"]!;
         await user.SendAsync(new JsonObject
         {
             ["action"] = "msg", ["type"] = "tunnel", ["nodeid"] = nodeId,
@@ -126,20 +123,16 @@ public class IncidentJobTests
     [Fact]
     public async Task Incident_left_by_the_tray_reaches_the_technicians_as_a_help_request()
     {
-        MeshTestServer.NewDevice();
-        using var agent = new MeshAgent(MeshTestServer.Config()) { HostLabel = "Equip Incidencia" };
-        await agent.ConnectAsync();
-        await using var user = await MeshUser.ConnectAsync();
-        System.Text.Json.Nodes.JsonObject? node = null;
-        Assert.True(await MeshTestServer.Eventually(async () =>
-            (node = await user.OnlineNodeAsync(MeshTestServer.Get("MESH_GROUP"), "Equip Incidencia")) != null));
+        var (agent, user, nodeId) = await ConnectAgentAsync("Equip Incidencia");
+        using var _ = agent;
+        await using var __ = user;
 
-        var path = Path.Combine(MeshTestServer.DataDir, "incident.json");
+        var path = Path.Combine(DataDir, "incident.json");
         File.WriteAllText(path, "{\"client\":\"Recepció\",\"text\":\"No arrenca l'ERP\",\"time\":\"2026-12-14T10:00:00Z\"}");
-        System.Text.Json.Nodes.JsonNode? help = null;
-        Assert.True(await MeshTestServer.Eventually(async () =>
+        JsonNode? help = null;
+        Assert.True(await Eventually(async () =>
         {
-            await user.SendAsync(new System.Text.Json.Nodes.JsonObject { ["action"] = "events", ["nodeid"] = (string?)node!["_id"] });
+            await user.SendAsync(new JsonObject { ["action"] = "events", ["nodeid"] = nodeId });
             var events = await user.WaitForAsync(m => (string?)m["action"] == "events");
             help = events?["events"]?.AsArray().FirstOrDefault(e => (int?)e?["msgid"] == 98);
             return help != null;

@@ -40,6 +40,17 @@ internal static class MeshTestServer
             foreach (var f in Directory.GetFiles(DataDir, "agent-*.pfx")) File.Delete(f);
     }
 
+    /// <summary>A MeshAgent connected as a new device, and a user who sees it online in the group.</summary>
+    public static async Task<(MeshAgent agent, MeshUser user, string nodeId)> ConnectAgentAsync(string label)
+    {
+        NewDevice();
+        var agent = new MeshAgent(Config()) { HostLabel = label };
+        await agent.ConnectAsync();
+        var user = await MeshUser.ConnectAsync();
+        var node = await user.WaitOnlineAsync(Get("MESH_GROUP"), label);
+        return (agent, user, (string)node!["_id"]!);
+    }
+
     public static void WriteConfig(string json)
     {
         Directory.CreateDirectory(DataDir);
@@ -64,13 +75,19 @@ internal sealed class MeshUser : IAsyncDisposable
     private readonly ClientWebSocket _ws = new();
     private readonly Channel<JsonObject> _inbox = Channel.CreateUnbounded<JsonObject>();
 
+    /// <summary>Makes a socket log in as the MeshCentral user (x-meshauth header).</summary>
+    public static void SignIn(ClientWebSocket ws)
+    {
+        ws.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+        ws.Options.SetRequestHeader("x-meshauth",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(MeshTestServer.Get("MC_USER"))) + "," +
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(MeshTestServer.Get("MC_PASS"))));
+    }
+
     public static async Task<MeshUser> ConnectAsync()
     {
         var user = new MeshUser();
-        user._ws.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
-        user._ws.Options.SetRequestHeader("x-meshauth",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(MeshTestServer.Get("MC_USER"))) + "," +
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(MeshTestServer.Get("MC_PASS"))));
+        SignIn(user._ws);
         await user._ws.ConnectAsync(new Uri("wss://localhost:4430/control.ashx"), CancellationToken.None);
         _ = user.ReceiveLoopAsync();
         return user;

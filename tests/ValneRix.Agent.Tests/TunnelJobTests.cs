@@ -47,9 +47,7 @@ public class TunnelJobTests
         await user.SendAsync(new JsonObject { ["action"] = "authcookie" });
         var rcookie = (string)(await user.WaitForAsync(m => (string?)m["action"] == "authcookie"))!["rcookie"]!;
         var relayId = "vx" + Guid.NewGuid().ToString("N");
-        tech.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
-        tech.Options.SetRequestHeader("x-meshauth",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(Get("MC_USER"))) + "," + Convert.ToBase64String(Encoding.UTF8.GetBytes(Get("MC_PASS"))));
+        MeshUser.SignIn(tech);
         await tech.ConnectAsync(new Uri($"wss://localhost:4430/meshrelay.ashx?id={relayId}&p=5"), CancellationToken.None);
         var nodeId = (string)node!["_id"]!;
         await user.SendAsync(new JsonObject
@@ -133,11 +131,12 @@ public class TunnelJobTests
 public class TrayWatchdogTests
 {
     private static int Trays() { var p = System.Diagnostics.Process.GetProcessesByName("ValneRixTray"); foreach (var x in p) x.Dispose(); return p.Length; }
+    private static void KillTrays() { foreach (var p in System.Diagnostics.Process.GetProcessesByName("ValneRixTray")) { p.Kill(); p.WaitForExit(); } }
 
     [Fact]
     public async Task Watchdog_starts_the_tray_when_none_runs_and_no_second_one()
     {
-        foreach (var p in System.Diagnostics.Process.GetProcessesByName("ValneRixTray")) { p.Kill(); p.WaitForExit(); }
+        KillTrays();
         try
         {
             await using var worker = await RunningWorker.StartAsync();
@@ -147,7 +146,7 @@ public class TrayWatchdogTests
         }
         finally
         {
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName("ValneRixTray")) { p.Kill(); p.WaitForExit(); }
+            KillTrays();
         }
     }
 }
