@@ -161,7 +161,6 @@ public class TrayJobTests
         var a = Path.Combine(dir, "a.txt"); var b = Path.Combine(dir, "b c.txt");
         File.WriteAllText(a, "a"); File.WriteAllText(b, "b");
         var ui = TrayUi.Instance;
-        var publisher = ui.Field<ClipboardFilesPublisher>("_clipboardPublisher");
         ui.Ui(() =>
         {
             var files = new System.Collections.Specialized.StringCollection { a, b };
