@@ -68,6 +68,20 @@ public class StreamRuleTests
     }
 
     [Fact]
+    public void Download_of_many_files_ends_though_no_file_reaches_an_acked_eighth_chunk()
+    {
+        // Six files of three 256 KB chunks: 4.5 MB go out and the receiver acks none of them.
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "valnerix-many")).FullName;
+        var files = Enumerable.Range(0, 6).Select(i => Path.Combine(dir, $"f{i}.bin")).ToArray();
+        foreach (var f in files) File.WriteAllBytes(f, new byte[3 * 256 * 1024]);
+        var (ftm, sent) = Manager(files);
+        using var _ = ftm;
+        ftm.HandleInit(Frame(107, Be(9004, 4), new byte[] { 2, 6 }, files.SelectMany(f => Name(Path.GetFileName(f))).ToArray()));
+        Assert.True(TrayUi.Eventually(() => { lock (sent) return sent.Count(f => f[1] == 113) == 6; }, 15));
+        Assert.All(sent.Where(f => f[1] == 113), f => Assert.Equal(0, f[9]));
+    }
+
+    [Fact]
     public void Download_of_a_name_not_on_the_published_list_is_cancelled_with_reason_3()
     {
         var file = Path.Combine(Path.GetTempPath(), "publicat.txt");

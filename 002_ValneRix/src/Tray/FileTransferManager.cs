@@ -498,13 +498,12 @@ namespace ValneRix.Tray
                         long totalSent, totalAcked;
                         lock (t.Lock)
                         {
-                            totalAcked = 0;
-                            foreach (var a in t.AckedPerFile) totalAcked += a;
-                            totalSent = t.SentBytes;
+                            totalAcked = t.AckedPerFile[fileIndex];
+                            totalSent = offset;
                         }
-                        // Flow control limits unacknowledged bytes to 4 MB across the whole
-                        // transfer. Acked bytes are summed over every file, and SentBytes keeps
-                        // counting across files. With 256 KB chunks, at most 16 chunks are in
+                        // Flow control limits unacknowledged bytes to 4 MB within the file being
+                        // sent: the receiver acks every eighth chunk, so the tail of a finished
+                        // file is never acked. With 256 KB chunks, at most 16 chunks are in
                         // flight before the sender waits.
                         if (totalSent - totalAcked < MAX_INFLIGHT) break;
 
