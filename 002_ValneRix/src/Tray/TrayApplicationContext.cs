@@ -92,7 +92,7 @@ public class TrayApplicationContext : ApplicationContext
         if (string.IsNullOrEmpty(_config.TrayPassword))
             return true; // Sin contraseña configurada, permitir acceso
 
-        var loginForm = new PasswordForm();
+        using var loginForm = new PasswordForm();
         loginForm.ShowDialog();
 
         // Both checks are needed: a dialog closed without accepting must fail even if the typed
@@ -150,20 +150,22 @@ public class TrayApplicationContext : ApplicationContext
         // Consulta directament l'estat del servei
         bool running = ServiceChecker.IsRunning(ServiceName);
         _menuEstat.Text = running ? "Estat: Actiu ✓" : "Estat: Aturat ✗";
-        _trayIcon.Text = running ? "Suport Remot Nexa — Actiu" : "Suport Remot Nexa — Aturat";
+        // While a technician is connected the tooltip keeps saying so.
+        if (_trayIcon.Icon != _iconaConnectat)
+            _trayIcon.Text = running ? "Suport Remot Nexa — Actiu" : "Suport Remot Nexa — Aturat";
     }
 
     private void MostrarIncidentForm()
     {
         _config = Config.Load();
-        var form = new IncidentForm(_config);
+        using var form = new IncidentForm(_config);
         form.ShowDialog();
     }
 
     private void MostrarRenominarForm()
     {
         _config = Config.Load();
-        var form = new RenominarForm(_config.NomClient);
+        using var form = new RenominarForm(_config.NomClient);
         form.ShowDialog();
         // Reloaded after the dialog closes because the rename form may have written a new name to
         // the config.
