@@ -129,6 +129,9 @@ namespace ValneRix.Tray
                 // stops path components from escaping destDir.
                 string safeName = SanitizeName(parsed[i].name, i);
                 string destPath = Path.Combine(destDir, safeName);
+                // Two files of the same bare name (from different folders) get "name (n).ext".
+                for (int n = 1; transfer.Files.Any(f => f.DestPath.Equals(destPath, StringComparison.OrdinalIgnoreCase)); n++)
+                    destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(safeName)} ({n}){Path.GetExtension(safeName)}");
                 try
                 {
                     var fs = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.Read, OUTGOING_CHUNK_SIZE);
@@ -348,24 +351,21 @@ namespace ValneRix.Tray
 
             // The payload starts at 2 for the count and reserved bytes. Each entry then adds a
             // 2-byte name length, the UTF-8 name, and an 8-byte size. For example, a single file
-            // named "a.txt" gives 2 + 2 + 5 + 8 = 17, so totalLen is 21.
-            int payload = 2;
+            // named "a.txt" gives 2 + 2 + 5 + 8 = 17, so totalLen is 21. Only the first entries
+            // that fit the one-byte count and the 16-bit length are listed.
+            int payload = 2, count = 0;
             var nameBytesAll = entries.Select(e => Encoding.UTF8.GetBytes(e.name)).ToList();
-            for (int i = 0; i < entries.Count; i++)
-                payload += 2 + nameBytesAll[i].Length + 8;
+            for (; count < Math.Min(entries.Count, 255) && 4 + payload + 2 + nameBytesAll[count].Length + 8 <= 0xFFFF; count++)
+                payload += 2 + nameBytesAll[count].Length + 8;
             int totalLen = 4 + payload;
             var packet = new byte[totalLen];
             packet[0] = 0; packet[1] = 0x73; // 0x0073 = 115
-            // totalLen is stored in 16 bits. Packets longer than 65535 bytes lose their high bits
-            // here.
             packet[2] = (byte)((totalLen >> 8) & 0xFF);
             packet[3] = (byte)(totalLen & 0xFF);
-            // The count field is capped at 255, but every entry is still written. If there are
-            // more than 255, the count no longer matches the entries that follow.
-            packet[4] = (byte)Math.Min(entries.Count, 255);
+            packet[4] = (byte)count;
             packet[5] = 0; // reserved
             int p2 = 6;
-            for (int i = 0; i < entries.Count; i++)
+            for (int i = 0; i < count; i++)
             {
                 var nbytes = nameBytesAll[i];
                 int nl = nbytes.Length;
@@ -378,7 +378,7 @@ namespace ValneRix.Tray
                 p2 += 8;
             }
             try { await _send(packet, ct); } catch { }
-            _log($"FileTransfer: cmd 115 enviat — {entries.Count} fitxers al clipboard remot");
+            _log($"FileTransfer: cmd 115 enviat — {count} fitxers al clipboard remot");
         }
 
         // =====================================================================
