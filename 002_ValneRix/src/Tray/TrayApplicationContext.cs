@@ -127,7 +127,7 @@ public class TrayApplicationContext : ApplicationContext
 
         var menuIncident = new ToolStripMenuItem("Obrir incidència...", null, (_, _) => MostrarIncidentForm());
         var menuRename = new ToolStripMenuItem("Canviar nom de l'equip...", null, (_, _) => MostrarRenominarForm());
-        var menuAbout = new ToolStripMenuItem("Sobre...", null, (_, _) => new AboutForm().ShowDialog());
+        var menuAbout = new ToolStripMenuItem("Sobre...", null, (_, _) => { using var about = new AboutForm(); about.ShowDialog(); });
         var menuQuit = new ToolStripMenuItem("Sortir", null, (_, _) => Sortir());
 
         menu.Items.AddRange(new ToolStripItem[]
