@@ -100,6 +100,9 @@ public sealed class MeshAgent : IDisposable
         var agentNonce = RandomNumberGenerator.GetBytes(48);
         byte[]? serverNonce = null;
         bool serverVerified = false, authenticated = false;
+        // El servidor pot enviar JSON (sysinfo, un túnel...) abans que arribi la seva signatura
+        // (ordre 2): s'hi respon un cop verificat.
+        var pendents = new List<JsonObject>();
 
         await SendBinaryAsync(Concat(Short(1), tlsHash!, agentNonce));
         var name = Encoding.UTF8.GetBytes(HostLabel);
@@ -124,6 +127,7 @@ public sealed class MeshAgent : IDisposable
             if (msg[0] == '{')
             {
                 if (_connected) await HandleJsonAsync(JsonNode.Parse(msg)!.AsObject());
+                else pendents.Add(JsonNode.Parse(msg)!.AsObject());
                 continue;
             }
             int cmd = (msg[0] << 8) | msg[1];
@@ -166,6 +170,8 @@ public sealed class MeshAgent : IDisposable
                 first.TrySetResult();
                 await SendCoreInfoAsync();
                 _ = Task.Run(() => IncidentWatchAsync(ws));
+                foreach (var pendent in pendents) await HandleJsonAsync(pendent);
+                pendents.Clear();
             }
         }
     }
