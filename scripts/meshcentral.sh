@@ -31,7 +31,7 @@ if ! up; then
     node_mc --adminaccount "$MC_USER" >/dev/null 2>&1 || true
     touch "$run/account.done"
   fi
-  (cd "$mc" && setsid nohup node node_modules/meshcentral/meshcentral.js > "$run/meshcentral.log" 2>&1 &)
+  (cd "$mc" && setsid nohup node node_modules/meshcentral/meshcentral.js &) > "$run/meshcentral.log" 2>&1
   for _ in $(seq 1 120); do up && break; sleep 1; done
   up || { echo "MeshCentral did not start"; tail -20 "$run/meshcentral.log"; exit 1; }
 fi
