@@ -126,8 +126,9 @@ public sealed class MeshAgent : IDisposable
 
             if (msg[0] == '{')
             {
-                if (_connected) await HandleJsonAsync(JsonNode.Parse(msg)!.AsObject());
-                else pendents.Add(JsonNode.Parse(msg)!.AsObject());
+                var json = JsonNode.Parse(msg)!.AsObject();
+                if (_connected) await HandleJsonAsync(json);
+                else pendents.Add(json);
                 continue;
             }
             int cmd = (msg[0] << 8) | msg[1];
@@ -171,7 +172,6 @@ public sealed class MeshAgent : IDisposable
                 await SendCoreInfoAsync();
                 _ = Task.Run(() => IncidentWatchAsync(ws));
                 foreach (var pendent in pendents) await HandleJsonAsync(pendent);
-                pendents.Clear();
             }
         }
     }
