@@ -14,7 +14,9 @@ public class AgentJobTests
         await using var worker = await RunningWorker.StartAsync();
         await using var user = await MeshUser.ConnectAsync();
         await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Proves");
-        Assert.Contains("Estat MeshAgent: Connected", File.ReadAllText(Path.Combine(DataDir, "agent-worker.log")));
+        // The server shows the device before its own signature reaches the agent, which logs then.
+        Assert.True(await Eventually(() => Task.FromResult(
+            File.ReadAllText(Path.Combine(DataDir, "agent-worker.log")).Contains("Estat MeshAgent: Connected"))));
 
         WriteConfig("{\"NomClient\": \"Equip Renomenat\", \"TrayPassword\": \"\"}");
         await user.WaitOnlineAsync(Get("MESH_GROUP"), "Equip Renomenat");
