@@ -220,8 +220,8 @@ internal static class SysInfoCollector
 
         var sit = new JsonObject
         {
-            ["version"]          = "3.1.11",
-            ["buildDate"]        = "2026-05-16",
+            ["version"]          = AgentVersion.Version,
+            ["buildDate"]        = AgentVersion.BuildDate,
             ["hasBattery"]       = HardwareMonitor.HasBattery(),
             ["chassisType"]      = GetChassisType(),
             ["serialNumber"]     = GetBestSerial(identifiers),
