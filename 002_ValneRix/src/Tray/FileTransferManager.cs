@@ -73,7 +73,7 @@ namespace ValneRix.Tray
             if (direction != 1 || fileCount == 0) return;
 
             // Parsejar la llista de fitxers abans de comprovar espai
-            var parsed = new List<(string name, long size)>((int)fileCount);
+            var parsed = new List<(string name, long size)>(fileCount);
             int off = 10;
             for (int i = 0; i < fileCount; i++)
             {
@@ -387,7 +387,7 @@ namespace ValneRix.Tray
         private void HandleOutgoingInit(byte[] d, uint transferId, byte fileCount)
         {
             // Parsejar noms demanats
-            var requestedNames = new List<string>((int)fileCount);
+            var requestedNames = new List<string>(fileCount);
             int off = 10;
             for (int i = 0; i < fileCount; i++)
             {

@@ -192,7 +192,7 @@ internal static class HardwareMonitor
 
         var snapshot = new JsonObject
         {
-            ["cpu"]          = Math.Round((double)_lastCpu, 1),
+            ["cpu"]          = Math.Round(_lastCpu, 1),
             ["ramPct"]       = Math.Round(ramPct, 1),
             ["ramUsedGb"]    = Math.Round(usedRam / 1_073_741_824.0, 1),
             ["ramTotalGb"]   = Math.Round(mem.ullTotalPhys / 1_073_741_824.0, 1),
