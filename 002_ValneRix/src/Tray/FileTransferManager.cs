@@ -172,8 +172,8 @@ namespace ValneRix.Tray
             int avail = d.Length - CHUNK_HEADER;
             // The length written is limited to the bytes actually present after the 21-byte
             // header. A declared chunkLen larger than the frame is cut down instead of rejected.
-            int chunkLen_i = (int)Math.Min(chunkLen, (uint)avail);
-            if (chunkLen_i <= 0) { _log($"FileTransfer: chunkLen=0 d.Length={d.Length}"); return; }
+            int writeLen = (int)Math.Min(chunkLen, (uint)avail);
+            if (writeLen <= 0) { _log($"FileTransfer: chunkLen=0 d.Length={d.Length}"); return; }
 
             if (!_incoming.TryGetValue(transferId, out var transfer))
             {
@@ -196,8 +196,8 @@ namespace ValneRix.Tray
 
             try
             {
-                file.Stream.Write(d, CHUNK_HEADER, chunkLen_i);
-                file.BytesReceived += chunkLen_i;
+                file.Stream.Write(d, CHUNK_HEADER, writeLen);
+                file.BytesReceived += writeLen;
                 file.ChunkCount++;
 
                 // ACK cada N chunks
@@ -486,7 +486,6 @@ namespace ValneRix.Tray
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, OUTGOING_CHUNK_SIZE, useAsync: true);
                 byte[] buf = new byte[OUTGOING_CHUNK_SIZE];
                 long offset = 0;
-                int chunkCount = 0;
 
                 while (true)
                 {
@@ -495,17 +494,13 @@ namespace ValneRix.Tray
                     // Espera flow control: si hi ha massa bytes sense ACK, esperar
                     while (true)
                     {
-                        long totalSent, totalAcked;
-                        lock (t.Lock)
-                        {
-                            totalAcked = t.AckedPerFile[fileIndex];
-                            totalSent = offset;
-                        }
+                        long acked;
+                        lock (t.Lock) acked = t.AckedPerFile[fileIndex];
                         // Flow control limits unacknowledged bytes to 4 MB within the file being
                         // sent: the receiver acks every eighth chunk, so the tail of a finished
                         // file is never acked. With 256 KB chunks, at most 16 chunks are in
                         // flight before the sender waits.
-                        if (totalSent - totalAcked < MAX_INFLIGHT) break;
+                        if (offset - acked < MAX_INFLIGHT) break;
 
                         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                         // Only one waiter is kept. HandleAck completes it and clears it under the
@@ -534,12 +529,9 @@ namespace ValneRix.Tray
 
                     // Only chunk frames are wrapped in cmd 27. END, ACK, CANCEL and cmd 115 frames
                     // are sent unwrapped.
-                    var wrapped = WrapCmd27(payload);
-                    await _send(wrapped, ct);
+                    await _send(WrapCmd27(payload), ct);
 
-                    lock (t.Lock) t.SentBytes += read;
                     offset += read;
-                    chunkCount++;
                 }
                 return 0; // ok
             }
@@ -610,7 +602,6 @@ namespace ValneRix.Tray
             public uint TransferId;
             public List<string> Paths = new List<string>();
             public CancellationTokenSource Cts = new CancellationTokenSource();
-            public long SentBytes;
             public long[] AckedPerFile = Array.Empty<long>();
             public readonly object Lock = new object();
             public TaskCompletionSource<bool>? AckWaiter;
