@@ -276,12 +276,9 @@ public class AgentWorker : BackgroundService
     {
         try
         {
-            var path = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                "Suport Remot Contoso", "config.json");
-            if (File.Exists(path))
+            if (File.Exists(ConfigPath))
             {
-                var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+                var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(ConfigPath));
                 if (json.RootElement.TryGetProperty("MeshID", out var mid))
                 {
                     var v = mid.GetString();
@@ -301,12 +298,9 @@ public class AgentWorker : BackgroundService
     {
         try
         {
-            var configPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                "Suport Remot Contoso", "config.json");
-            if (File.Exists(configPath))
+            if (File.Exists(ConfigPath))
             {
-                var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(configPath));
+                var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(ConfigPath));
                 // GetProperty throws when NomClient is missing; the catch then falls through to
                 // the policy file.
                 var nomClient = json.RootElement.GetProperty("NomClient").GetString() ?? "";
