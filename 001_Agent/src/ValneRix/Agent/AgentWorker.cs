@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using ValneRix.Agent;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -238,13 +237,13 @@ public class AgentWorker : BackgroundService
 
         // The captured local keeps the debounce state across events; events less than 500 ms after
         // the last accepted one are dropped.
-        var _lastEvent = DateTime.MinValue;
+        var lastEvent = DateTime.MinValue;
         _configWatcher.Changed += (_, _) =>
         {
             // FileSystemWatcher pot disparar diversos events; debounce de 500ms
             var now = DateTime.UtcNow;
-            if ((now - _lastEvent).TotalMilliseconds < 500) return;
-            _lastEvent = now;
+            if ((now - lastEvent).TotalMilliseconds < 500) return;
+            lastEvent = now;
 
             _ = Task.Run(async () =>
             {
