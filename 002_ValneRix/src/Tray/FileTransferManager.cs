@@ -304,14 +304,14 @@ namespace ValneRix.Tray
             uint transferId = U32(d, 4);
             // A cancel first tries incoming transfers. Outgoing ones are only signalled here, and
             // RunOutgoingAsync removes them itself.
-            if (_incoming.TryRemove(transferId, out var t1))
+            if (_incoming.TryRemove(transferId, out var incoming))
             {
-                CleanupTransfer(t1);
+                CleanupTransfer(incoming);
                 _log($"FileTransfer {transferId}: cancel·lat per portal (incoming)");
             }
-            else if (_outgoing.TryGetValue(transferId, out var t2))
+            else if (_outgoing.TryGetValue(transferId, out var outgoing))
             {
-                try { t2.Cts.Cancel(); } catch { }
+                try { outgoing.Cts.Cancel(); } catch { }
                 _log($"FileTransfer {transferId}: cancel·lat per portal (outgoing)");
             }
         }
@@ -364,18 +364,18 @@ namespace ValneRix.Tray
             packet[3] = (byte)(totalLen & 0xFF);
             packet[4] = (byte)count;
             packet[5] = 0; // reserved
-            int p2 = 6;
+            int pos = 6;
             for (int i = 0; i < count; i++)
             {
                 var nbytes = nameBytesAll[i];
                 int nl = nbytes.Length;
-                packet[p2] = (byte)((nl >> 8) & 0xFF);
-                packet[p2 + 1] = (byte)(nl & 0xFF);
-                p2 += 2;
-                System.Buffer.BlockCopy(nbytes, 0, packet, p2, nl);
-                p2 += nl;
-                W64(packet, p2, (ulong)entries[i].size);
-                p2 += 8;
+                packet[pos] = (byte)((nl >> 8) & 0xFF);
+                packet[pos + 1] = (byte)(nl & 0xFF);
+                pos += 2;
+                System.Buffer.BlockCopy(nbytes, 0, packet, pos, nl);
+                pos += nl;
+                W64(packet, pos, (ulong)entries[i].size);
+                pos += 8;
             }
             try { await _send(packet, ct); } catch { }
             _log($"FileTransfer: cmd 115 enviat — {count} fitxers al clipboard remot");

@@ -196,9 +196,9 @@ public class TrayApplicationContext : ApplicationContext
     // ── Icones ────────────────────────────────────────────────────────────────
 
     /// <summary>Crea una copia del icono amb un punt verd a la cantonada inferior dreta.</summary>
-    private static System.Drawing.Icon CrearIconaConnectat(System.Drawing.Icon base_)
+    private static System.Drawing.Icon CrearIconaConnectat(System.Drawing.Icon iconaBase)
     {
-        using var bmp = base_.ToBitmap();
+        using var bmp = iconaBase.ToBitmap();
         using var gfx = System.Drawing.Graphics.FromImage(bmp);
         gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
@@ -211,7 +211,7 @@ public class TrayApplicationContext : ApplicationContext
         gfx.FillEllipse(System.Drawing.Brushes.Lime, x, y, d, d);
         gfx.DrawEllipse(new System.Drawing.Pen(System.Drawing.Color.Black, 1.5f), x, y, d, d);
 
-        // HICON del bitmap modificat (còpia independent, no depèn de base_)
+        // HICON del bitmap modificat (còpia independent, no depèn de iconaBase)
         return System.Drawing.Icon.FromHandle(bmp.GetHicon());
     }
 
