@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs the real MeshCentral (npm, 1.1.55) under .run/ (ignored by git), configures it on
 # localhost:4430, creates an account and two device groups, starts it and writes the agent
-# settings (001_Agent/meshagent.msh) and .run/mesh.env for the tests and the start command.
+# settings (ValneRix.Agent/meshagent.msh) and .run/mesh.env for the tests and the start command.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 run="$top/.run"; mc="$run/meshcentral"; mkdir -p "$mc"
@@ -60,5 +60,5 @@ console.log(`MESH_GROUP=${g1._id}\nMESH_GROUP2=${g2._id}\nMC_USER=${'admin'}\nMC
 JS
 val() { grep "^$1=" "$run/mesh.env" | cut -d= -f2-; }   # group ids hold '$': not sourced
 printf 'MeshName=ValneRix\r\nMeshType=2\r\nMeshID=%s\r\nServerID=%s\r\nMeshServer=%s\r\n' \
-  "$(val MESH_ID)" "$(val SERVER_ID)" "$(val MESH_SERVER)" > "$top/001_Agent/meshagent.msh"
+  "$(val MESH_ID)" "$(val SERVER_ID)" "$(val MESH_SERVER)" > "$top/ValneRix.Agent/meshagent.msh"
 echo "MeshCentral running on https://localhost:4430 (settings in .run/mesh.env)"

@@ -5,4 +5,4 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 bash "$top/scripts/setup.sh"
 . "$top/scripts/env.sh"
-exec "$top/001_Agent/bin/Debug/net10.0/ValneRix"
+exec "$top/ValneRix.Agent/bin/Debug/net10.0/ValneRix"
